@@ -57,10 +57,8 @@ public class WindowTests
             Field<TextBox>(form, "txtPath").Text = picked;
             Click(form, Field<Button>(form, "btnBrowse"));
             Assert.Equal(dir, Field<TextBox>(form, "txtPath").Text);
-            string status = null;
-            Field<Label>(form, "lblStatus").TextChanged += (s, e) => status = ((Label)s).Text;
             var messages = Click(form, Field<Button>(form, "btnInstall"));
-            Assert.Equal("安装完成。", status);
+            Assert.Equal("安装完成。", Field<Label>(form, "lblStatus").Text);
             Assert.Contains(messages, m => m.Contains("璇玑已安装到：\n" + dir));
             Assert.True(form.IsDisposed);
         });

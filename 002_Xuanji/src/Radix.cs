@@ -1,5 +1,3 @@
-using System;
-
 namespace Xuanji
 {
     // 六十进制数字 ↔ 干支（六十甲子）
