@@ -29,8 +29,9 @@ public class SkinTests
     public void H3600SkinTakesDigitsInPairs()
     {
         Assert.Equal("啊阿埃", new string(Skin.H3600Table(), 0, 3));
-        Assert.Equal("啊阿埃", Skin.Encode(new[] { 0, 0, 0, 1, 0, 2, 5 }, Skin.H3600));
-        Assert.Equal(new[] { 0, 0, 0, 1, 0, 2 }, Skin.Decode("啊阿埃", Skin.H3600));
+        string text = Skin.Encode(new[] { 0, 0, 0, 1, 0, 2, 5 }, Skin.H3600);
+        Assert.Equal("啊阿埃" + Skin.H3600Table()[5 * 60], text);
+        Assert.Equal(new[] { 0, 0, 0, 1, 0, 2, 5, 0 }, Skin.Decode(text, Skin.H3600));
     }
 
     [Fact]

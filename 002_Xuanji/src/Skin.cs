@@ -118,13 +118,13 @@ namespace Xuanji
             else // H3600 (2 数字 = 1 字)
             {
                 char[] t = H3600Table();
-                // Digits are taken in pairs, so with an odd count the last digit produces no
-                // character.
-                for (int i = 0; i + 1 < digits.Length; i += 2)
+                // Digits are taken in pairs; with an odd count the last digit is paired with a 0,
+                // so Decode gives it back followed by a 0.
+                for (int i = 0; i < digits.Length; i += 2)
                 {
                     // Example: digits 2 and 5 give 2*60+5 = 125, and Decode turns index 125 back
                     // into 125/60 = 2 and 125%60 = 5.
-                    int v = digits[i] * 60 + digits[i + 1];
+                    int v = digits[i] * 60 + (i + 1 < digits.Length ? digits[i + 1] : 0);
                     sb.Append(t[v % 3600]);
                 }
             }
