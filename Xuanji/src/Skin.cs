@@ -106,11 +106,11 @@ namespace Xuanji
         public static string Encode(int[] digits, int skin)
         {
             var sb = new StringBuilder(digits.Length * 2);
-            if (skin == 0) // GZ 干支 (1 数字 = 1 干支)
+            if (skin == GZ) // GZ 干支 (1 数字 = 1 干支)
             {
                 for (int i = 0; i < digits.Length; i++) sb.Append(Radix.DigitToGanzhi(digits[i]));
             }
-            else if (skin == 1) // H60 (1 数字 = 1 字)
+            else if (skin == H60) // H60 (1 数字 = 1 字)
             {
                 char[] t = H60Table();
                 for (int i = 0; i < digits.Length; i++) sb.Append(t[digits[i] % 60]);
@@ -134,7 +134,7 @@ namespace Xuanji
         public static int[] Decode(string text, int skin)
         {
             var digits = new List<int>();
-            if (skin == 0)
+            if (skin == GZ)
             {
                 var sb = new StringBuilder();
                 for (int i = 0; i < text.Length; i++) if (!IsNoise(text[i])) sb.Append(text[i]);
@@ -150,7 +150,7 @@ namespace Xuanji
                     digits.Add(rev[p]);
                 }
             }
-            else if (skin == 1)
+            else if (skin == H60)
             {
                 Dictionary<char, int> rev = H60Rev();
                 for (int i = 0; i < text.Length; i++)
