@@ -10,10 +10,10 @@ namespace XuanjiSetup {
     static class Program {
         [STAThread]
         static void Main(string[] args) {
-            string a0 = args.Length > 0 ? args[0].ToLowerInvariant() : "";
+            string firstArg = args.Length > 0 ? args[0].ToLowerInvariant() : "";
             // The uninstall switch must come first. The copied Uninstall.exe is this same program,
             // so this branch is what the registry's UninstallString reaches.
-            if (a0 == "/uninstall" || a0 == "/u") { Uninstaller.Run(args); return; }
+            if (firstArg == "/uninstall" || firstArg == "/u") { Uninstaller.Run(args); return; }
 
             string silentDir = null;
             // Stops one short of the end so args[i + 1] always exists. A trailing /d with no path
@@ -22,7 +22,7 @@ namespace XuanjiSetup {
                 if (args[i].ToLowerInvariant() == "/d") { silentDir = args[i + 1]; }
             }
             // /s counts only as the first argument, but /d anywhere also selects silent install.
-            if (a0 == "/s" || silentDir != null) {
+            if (firstArg == "/s" || silentDir != null) {
                 Installer.RunSilent(silentDir); return;
             }
 
@@ -74,8 +74,8 @@ namespace XuanjiSetup {
                 // on reinstall.
                 System.IO.File.Copy(Application.ExecutablePath, unin, true);
 
-                if (desktop)   Shortcut.Make(Paths.DesktopLnk, exe, dir, "璇玑 XUANJI");
-                if (startMenu) Shortcut.Make(Paths.StartLnk,   exe, dir, "璇玑 XUANJI");
+                if (desktop)   Shortcut.Make(Paths.DesktopLnk, exe, dir, Paths.AppName);
+                if (startMenu) Shortcut.Make(Paths.StartLnk,   exe, dir, Paths.AppName);
 
                 // A registry failure still counts as a successful install and the exe path is
                 // returned.
@@ -109,7 +109,7 @@ namespace XuanjiSetup {
         static void WriteRegistry(string dir, string exe) {
             // Under HKCU, so the entry is per user and needs no elevation.
             using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Paths.RegKey)) {
-                k.SetValue("DisplayName", "璇玑 XUANJI");
+                k.SetValue("DisplayName", Paths.AppName);
                 k.SetValue("DisplayVersion", "1.7");
                 k.SetValue("Publisher", "璇玑");
                 k.SetValue("DisplayIcon", exe);
@@ -177,20 +177,19 @@ namespace XuanjiSetup {
             Shortcut.Remove(Paths.StartLnk);
 
             // 删不掉自己（Windows 不让），只删留下来的应用文件。
-            string exe = System.IO.Path.Combine(dir, "Xuanji.exe");
+            string exe = System.IO.Path.Combine(dir, Paths.ExeName);
             try { if (System.IO.File.Exists(exe)) System.IO.File.Delete(exe); } catch (Exception) { }
 
-            if (!silent) MessageBox.Show("卸载完成。", "璇玑 XUANJI", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (!silent) MessageBox.Show("卸载完成。", Paths.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
 
             // 自己删自己：交给 cmd 稍等片刻，待本进程退出后删掉卸载器并移除目录。
             string me = Application.ExecutablePath;
             try {
-                string cmd = "cmd.exe";
                 // The ping sends three echoes a second apart, so about two seconds pass before del
                 // runs, time for this process to exit and release its own file. rmdir has no /s,
                 // so the folder goes only if nothing else is left in it.
                 string cargs = "/c ping -n 3 127.0.0.1 > nul & del /f /q \"" + me + "\" & rmdir \"" + dir + "\"";
-                System.Diagnostics.Process.Start(cmd, cargs);
+                System.Diagnostics.Process.Start("cmd.exe", cargs);
             } catch (Exception) { }
             Application.Exit();
         }
@@ -313,11 +312,11 @@ namespace XuanjiSetup {
                 // Re-enabled so the user can change the path and retry.
                 btnInstall.Enabled = true; btnBrowse.Enabled = true;
                 MessageBox.Show(this, "安装失败：\n" + err + "\n\n如果璇玑正在运行，请先关闭它。",
-                                "璇玑 XUANJI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                Paths.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             lblStatus.Text = "安装完成。";
-            MessageBox.Show(this, "璇玑已安装到：\n" + dir, "璇玑 XUANJI",
+            MessageBox.Show(this, "璇玑已安装到：\n" + dir, Paths.AppName,
                             MessageBoxButtons.OK, MessageBoxIcon.Information);
             if (chkRun.Checked) {
                 try { System.Diagnostics.Process.Start(exe); } catch (Exception) { }
