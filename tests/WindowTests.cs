@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using XuanjiSetup;
@@ -44,9 +45,16 @@ public class WindowTests
         return seen;
     }
 
+    [DllImport("libc")] static extern int pipe(int[] fds);
+    [DllImport("libc")] static extern int dup(int fd);
+    [DllImport("libc")] static extern int dup2(int fd, int to);
+
     [Fact]
     public void BrowseThenInstallRunsXuanjiAndCloses()
     {
+        // The started Xuanji.exe inherits standard input: an open pipe keeps it reading, and so running, until it is seen.
+        int[] fds = new int[2]; pipe(fds);
+        int stdin = dup(0); dup2(fds[0], 0);
         string picked = Run.TempDir(), dir = Path.Combine(picked, "Xuanji"), exe = Path.Combine(dir, "Xuanji.exe");
         int pid = 0;
         var until = DateTime.Now.AddSeconds(30);
@@ -63,6 +71,7 @@ public class WindowTests
             Assert.True(form.IsDisposed);
         });
         watch.Join();
+        dup2(stdin, 0);
         Assert.True(File.Exists(Path.Combine(dir, "Uninstall.exe")));
         // 安装完成后立即运行 is ticked by default: the installed Xuanji.exe was started.
         Assert.NotEqual(0, pid);
